@@ -112,7 +112,11 @@ namespace DaldeNor.Installer
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)
         {
-            _cts?.Cancel();
+            if (_cts != null)
+            {
+                _cts.Cancel();
+                return;
+            }
             Close();
         }
 
@@ -132,7 +136,6 @@ namespace DaldeNor.Installer
             }
 
             BtnInstall.IsEnabled = false;
-            BtnCancel.IsEnabled = false;
             TxtInstallPath.IsEnabled = false;
             ChkAgreeEula.IsEnabled = false;
             ProgressSection.Visibility = Visibility.Visible;
@@ -308,6 +311,8 @@ namespace DaldeNor.Installer
             }
             finally
             {
+                _cts = null;
+
                 // Cleanup temporary package
                 try
                 {
