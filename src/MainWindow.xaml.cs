@@ -296,7 +296,6 @@ namespace DaldeNor.Installer
             {
                 TxtStatus.Text = "Instalace byla zrušena uživatelem.";
                 BtnInstall.IsEnabled = ChkAgreeEula.IsChecked == true;
-                BtnCancel.IsEnabled = true;
                 TxtInstallPath.IsEnabled = true;
                 ChkAgreeEula.IsEnabled = true;
             }
@@ -305,7 +304,6 @@ namespace DaldeNor.Installer
                 TxtStatus.Text = $"Chyba: {ex.Message}";
                 MessageBox.Show($"Během instalace došlo k chybě:\n\n{ex.Message}", "Chyba instalace", MessageBoxButton.OK, MessageBoxImage.Error);
                 BtnInstall.IsEnabled = ChkAgreeEula.IsChecked == true;
-                BtnCancel.IsEnabled = true;
                 TxtInstallPath.IsEnabled = true;
                 ChkAgreeEula.IsEnabled = true;
             }
