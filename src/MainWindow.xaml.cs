@@ -385,7 +385,7 @@ namespace DaldeNor.Installer
                     dynamic shell = Activator.CreateInstance(shellType)!;
                     if (shell != null)
                     {
-                        dynamic shortcut = shell.CreateShortcut(shortcutPath)!;
+                        dynamic shortcut = shell.CreateShortcut(shortcutPath);
                         shortcut.TargetPath = targetExePath;
                         shortcut.WorkingDirectory = workingDirectory;
                         shortcut.Description = "TorsaVex Commander - Dvoupanelový správce souborů";
@@ -398,7 +398,7 @@ namespace DaldeNor.Installer
 
             try
             {
-                string psScript = $"$ws = New-Object -ComObject WScript.Shell; $s = $ws.CreateShortcut('{shortcutPath?.Replace("'", "''")}'); $s.TargetPath = '{targetExePath?.Replace("'", "''")}'; $s.WorkingDirectory = '{workingDirectory?.Replace("'", "''")}'; $s.Save()";
+                string psScript = $"$ws = New-Object -ComObject WScript.Shell; $s = $ws.CreateShortcut('{shortcutPath.Replace("'", "''")}'); $s.TargetPath = '{targetExePath.Replace("'", "''")}'; $s.WorkingDirectory = '{workingDirectory.Replace("'", "''")}'; $s.Save()";
                 var psi = new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = "powershell.exe",
